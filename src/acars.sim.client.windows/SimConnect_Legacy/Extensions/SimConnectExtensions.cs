@@ -1,0 +1,15 @@
+using FSUIPC;
+using Microsoft.FlightSimulator.SimConnect;
+using VMSL.Scenery;
+using VMSL.Scenery.CoordinateSystems;
+
+namespace Acars.SimClient.Windows.SimConnectLegacy.Extensions;
+
+public static class SimConnectExtensions
+{
+    public static void AddDefinition(this Microsoft.FlightSimulator.SimConnect.SimConnect simConnect, Definition def, string name, string unit,
+        SIMCONNECT_DATATYPE stype)
+    {
+        simConnect.AddToDataDefinition(def, name, unit, stype, 0f, Microsoft.FlightSimulator.SimConnect.SimConnect.SIMCONNECT_UNUSED);
+    }
+}

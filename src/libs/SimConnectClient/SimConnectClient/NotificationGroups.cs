@@ -1,0 +1,6 @@
+namespace Acars.SimClient.Windows.SimConnectClient;
+
+public enum NotificationGroups
+{
+    Group0 = 1
+}

@@ -1,0 +1,8 @@
+namespace Acars.SimClient.Windows.SimConnectLegacy;
+
+public enum Definition
+{
+    _,
+    Startup,
+    FlightData
+}

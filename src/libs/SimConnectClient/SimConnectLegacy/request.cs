@@ -1,0 +1,9 @@
+namespace Acars.SimClient.Windows.SimConnectLegacy;
+
+public enum Request
+{
+    _,
+    Startup,
+    FlightDataStartup,
+    FlightDataCallback
+}
