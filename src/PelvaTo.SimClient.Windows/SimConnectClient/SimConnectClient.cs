@@ -295,7 +295,6 @@ public class SimConnectClient : SimClientBase, IDisposable
 
     public override void ReceiveSimConnectMessage()
     {
-        _simConnectSemaphore.Wait();
         try
         {
             _simconnect?.ReceiveMessage();
@@ -321,10 +320,6 @@ public class SimConnectClient : SimClientBase, IDisposable
                 State = ConnectedState.Disconnected,
                 ShouldTryReconnect = true
             });
-        }
-        finally
-        {
-            _simConnectSemaphore.Release();
         }
     }
 

@@ -8,7 +8,6 @@ using Acars.Models.SimObjects;
 using Acars.SimClient;
 using Acars.SimClient.Clients;
 using Acars.SimClient.Events;
-using Acars.SimClient.Interfaces;
 using Acars.SimClient.Windows.SimConnectLegacy.Extensions;
 using DeepCloner.Core;
 using FSUIPC;

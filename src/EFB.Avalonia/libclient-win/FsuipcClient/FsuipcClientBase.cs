@@ -10,7 +10,7 @@ using Acars.SimClient.Utils;
 using DeepCloner.Core;
 using FSUIPC;
 using Serilog;
-using BRILEVIO.Utilities.GeoUtils;
+using VMSL.Utilities.GeoUtils;
 
 namespace Acars.SimClient.Windows.FsuipcClient;
 

@@ -1,7 +1,6 @@
 using FSUIPC;
 using Microsoft.FlightSimulator.SimConnect;
 using VMSL.Scenery;
-using VMSL.Scenery.CoordinateSystems;
 
 namespace Acars.SimClient.Windows.SimConnectLegacy.Extensions;
 

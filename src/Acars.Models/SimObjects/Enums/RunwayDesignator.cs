@@ -1,0 +1,13 @@
+namespace Acars.Models.SimObjects.Enums;
+
+public enum RunwayDesignator
+{
+    None,
+    Left,
+    Right,
+    Center,
+    Water,
+    A,
+    B,
+    Last
+}

@@ -1,0 +1,8 @@
+namespace Acars.SimClient.Events;
+
+public enum ConnectedState
+{
+    Connected,
+    Disconnected,
+    Closed
+}

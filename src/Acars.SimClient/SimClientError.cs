@@ -1,0 +1,3 @@
+namespace Acars.SimClient;
+
+public class SimClientError(string message) : Exception(message);

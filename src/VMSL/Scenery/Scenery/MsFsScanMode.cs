@@ -1,0 +1,6 @@
+namespace VMSL.Scenery.Scenery;
+
+public enum MsFsScanMode
+{
+    Minimal
+}
