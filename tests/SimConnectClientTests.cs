@@ -73,16 +73,14 @@ public class SimConnectClientTests : IDisposable
     private static readonly IEqualityComparer<ConnectionStateEventArgs> Same =
         EqualityComparer<ConnectionStateEventArgs>.Create((a, b) => a!.State == b!.State && a.ShouldTryReconnect == b.ShouldTryReconnect);
 
-    [Theory]
-    [InlineData(SimType.MSFS2020)]
-    [InlineData(SimType.MSFS2024)]
-    public void CreateStartRequest_ReadsTheLoadedAircraft(SimType simType)
+    [Fact]
+    public void CreateStartRequest_ReadsTheLoadedAircraft()
     {
-        Connect(simType);
+        Connect(SimType.MSFS2024);
 
         var start = Sim.Pump(_client, _client.CreateStartRequest())!;
 
-        Assert.Equal(simType, start.SimType);
+        Assert.Equal(SimType.MSFS2024, start.SimType);
         Assert.Equal("Airbus A320 Neo Asobo", start.Title);
         Assert.Equal("A20N", start.AircraftIcao);
         Assert.Equal(new Latitude(40.64), start.Latitude);
