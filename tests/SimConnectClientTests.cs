@@ -53,7 +53,15 @@ public class SimConnectClientTests : IDisposable
     [Fact]
     public void Connection_StopsOnQuitAndReconnectRegistersStreamsAgain()
     {
+        var config = new AircraftConfiguration([
+            new AircraftDefinition
+            {
+                SimType = AircraftConfigSimType.MSFS2020, Icao = "A20N",
+                Features = [new FeatureSpec { Feature = AircraftFeature.StrobeLights, Address = "A:LIGHT STROBE, bool" }]
+            }
+        ]);
         Connect();
+        _client.AircraftConfig = config;
         StartTelemetry();
 
         SimConnectHost.Quit();
@@ -65,6 +73,10 @@ public class SimConnectClientTests : IDisposable
         SimConnectHost.Set("PLANE LATITUDE", 41.5);
         Sim.Pump(_client, _client.Reconnect());
         Assert.Equal(41.5, NextTelemetry().Latitude);
+        SimConnectHost.Set("LIGHT STROBE", 1);
+        _client.ReceiveSimConnectMessage();
+        config.RunAllEvaluations();
+        Assert.Equal((true, true), config.IsEnabledAndValue(AircraftFeature.StrobeLights));
 
         _client.Stop();
         Assert.Equal(new ConnectionStateEventArgs { State = ConnectedState.Disconnected }, _states[^1], Same);

@@ -1032,6 +1032,7 @@ public class SimConnectClient : SimClientBase, IDisposable
     private void RegisterFeatureOffsets(AcarsStartRequest features)
     {
         _aircraftConfig?.Configure(AircraftConfigSimType.MSFS2020, features.Title, features.AircraftIcao, features.ConfigFile);
+        _simvarRequests.Clear();
         var count = 0;
         foreach (var (key, _) in _aircraftConfig?.GetAllAddresses() ?? new())
         {
