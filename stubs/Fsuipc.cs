@@ -220,11 +220,11 @@ public static class MSFSVariableServices
     {
     }
 
+    // the module reports values later, when one changes (SetLVar), never from inside Start
     public static void Start()
     {
         IsRunning = true;
         OnLogEntryReceived?.Invoke(null, new LogEventArgs("L-var services started"));
-        OnValuesChanged?.Invoke(null, EventArgs.Empty);
     }
 
     public static void Stop() => IsRunning = false;

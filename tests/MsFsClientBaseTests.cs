@@ -134,6 +134,18 @@ public class MsFsClientBaseTests : IDisposable
         SimConnectHost.Set("PLANE LONGITUDE", 0);
         _client.ReceiveSimConnectMessage();
         Assert.Equal(40.64, _client.GetLastTelemetry().Result!.Latitude);
+
+        SimConnectHost.Quit();
+        _client.ReceiveSimConnectMessage();
+        SimConnectHost.Running = true;
+        SimConnectHost.FireEvent("Sim", 0);
+        Sim.Pump(_client, _client.Reconnect());
+        SimConnectHost.Set("PLANE LATITUDE", 41.5);
+        SimConnectHost.Set("PLANE LONGITUDE", -73.78);
+        _client.ReceiveSimConnectMessage();
+        FsuipcHost.SetLVar("LIGHTING_BEACON_1", 0);
+        data = _client.GetLastTelemetry().Result!;
+        Assert.Equal((41.5, false), (data.Latitude, data.Features[AircraftFeature.BeaconLights]));
     }
 
     [Fact]
