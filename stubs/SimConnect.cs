@@ -125,6 +125,9 @@ public sealed class SimConnect : IDisposable
     public void AddToDataDefinition(Enum DefineID, string DatumName, string? UnitsName, SIMCONNECT_DATATYPE DatumType,
         float fEpsilon, uint DatumID)
     {
+        // the pipe to a sim that has gone is broken, as SimConnect reports it
+        if (!SimConnectHost.Running) throw new COMException("The simulator has closed", unchecked((int)0x80004005));
+
         var define = Convert.ToUInt32(DefineID);
         if (!_definitions.TryGetValue(define, out var items)) _definitions[define] = items = new();
         items.Add((DatumName, DatumType));
@@ -210,6 +213,9 @@ public sealed class SimConnect : IDisposable
         if (!_systemEvents.TryGetValue(systemEvent, out var eventId)) return;
         _messages.Enqueue(() => OnRecvEvent?.Invoke(this, new SIMCONNECT_RECV_EVENT { uEventID = eventId, dwData = data }));
     }
+
+    internal void Exception(uint exception) =>
+        _messages.Enqueue(() => OnRecvException?.Invoke(this, new SIMCONNECT_RECV_EXCEPTION { dwException = exception }));
 
     internal void Quit() => _messages.Enqueue(() => OnRecvQuit?.Invoke(this, new SIMCONNECT_RECV { dwID = RecvIdQuit }));
 

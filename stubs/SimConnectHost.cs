@@ -24,6 +24,12 @@ public static class SimConnectHost
         foreach (var connection in Connections.ToList()) connection.Notify(name, data);
     }
 
+    // the sim refuses a request of each client, as SimConnect reports an exception
+    public static void SendException(uint exception)
+    {
+        foreach (var connection in Connections.ToList()) connection.Exception(exception);
+    }
+
     public static void Quit()
     {
         Running = false;

@@ -1,3 +1,4 @@
+using Acars.Models.SimClient;
 using Acars.Models.SimClient.Enums;
 using Acars.SimClient.AircraftConfig;
 using Acars.SimClient.Events;
@@ -37,13 +38,19 @@ public class MsFsClientBaseTests : IDisposable
     }
 
     [Fact]
-    public void Connect_WaitsForSimStart_AndClosesOnStopAndQuit()
+    public void Connect_WaitsForSimStart_AndClosesOnStopQuitAndException()
     {
         NewClient();
         SimConnectHost.Running = false;
         Assert.ThrowsAsync<SimClientError>(() => _client.Connect()).GetAwaiter().GetResult();
 
         SimConnectHost.Running = true;
+        SimConnectHost.FireEvent("Sim", 1);
+        var refused = _client.Connect();
+        SimConnectHost.SendException(1);
+        Assert.False(Sim.Pump(_client, refused));
+        Assert.Equal((ConnectedState.Closed, true), (_states[^1].State, _states[^1].ShouldTryReconnect));
+
         Connect();
         _client.Stop();
         Assert.Equal((ConnectedState.Closed, false), (_states[^1].State, _states[^1].ShouldTryReconnect));
@@ -146,6 +153,23 @@ public class MsFsClientBaseTests : IDisposable
         FsuipcHost.SetLVar("LIGHTING_BEACON_1", 0);
         data = _client.GetLastTelemetry().Result!;
         Assert.Equal((41.5, false), (data.Latitude, data.Features[AircraftFeature.BeaconLights]));
+    }
+
+    [Fact]
+    public void StartRequestAndDataStreams_CloseTheConnectionWhenTheSimIsGone()
+    {
+        NewClient();
+        Connect();
+        SimConnectHost.Running = false;
+
+        Assert.Null(Sim.Pump(_client, _client.CreateStartRequest()));
+        Assert.Equal((ConnectedState.Closed, true), (_states[^1].State, _states[^1].ShouldTryReconnect));
+
+        SimConnectHost.Running = true;
+        Connect();
+        SimConnectHost.Running = false;
+        _client.RegisterDataStreams(new AcarsStartRequest());
+        Assert.Equal((ConnectedState.Closed, true), (_states[^1].State, _states[^1].ShouldTryReconnect));
     }
 
     [Fact]

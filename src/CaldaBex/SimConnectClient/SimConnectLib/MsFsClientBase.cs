@@ -183,7 +183,7 @@ public sealed class MsFsClientBase : SimClientBase, IDisposable
 
             using (_jtc.Join())
             {
-                await simInReadyState.Task;
+                if (!await simInReadyState.Task) return false;
             }
 
             simInReadyState = null;
@@ -314,7 +314,7 @@ public sealed class MsFsClientBase : SimClientBase, IDisposable
             if (_latestData != null && _latestData is { Latitude: 0.0d, Longitude: 0.0d })
                 return null;
 
-            return _latestData.DeepClone();
+            lock (_dataUpdateLock) return _latestData.DeepClone();
         }
         finally
         {
@@ -420,9 +420,9 @@ public sealed class MsFsClientBase : SimClientBase, IDisposable
         var ex = (SIMCONNECT_EXCEPTION)data.dwException;
         Log.Error("SimConnect_OnRecvException: {error}", ex);
 
-        Stop();
+        simInReadyState?.TrySetResult(false);
 
-        simInReadyState?.SetResult(false);
+        Stop();
 
         ConnectionStateEvent?.Invoke(new ConnectionStateEventArgs
         {
@@ -439,7 +439,7 @@ public sealed class MsFsClientBase : SimClientBase, IDisposable
             case (uint)Request.FlightDataStartup:
             case (uint)Request.FlightDataCallback:
                 var s = (DataRequestStruct)data.dwData[0];
-                MapStaticDataRequest(s);
+                lock (_dataUpdateLock) MapStaticDataRequest(s);
                 break;
             default:
                 break;
@@ -458,7 +458,7 @@ public sealed class MsFsClientBase : SimClientBase, IDisposable
             case (uint)Request.FlightDataStartup:
             case (uint)Request.FlightDataCallback:
                 var s = (DataRequestStruct)data.dwData[0];
-                MapStaticDataRequest(s);
+                lock (_dataUpdateLock) MapStaticDataRequest(s);
                 break;
             default:
                 break;
@@ -483,11 +483,11 @@ public sealed class MsFsClientBase : SimClientBase, IDisposable
                     HandlePause(dwData == 1);
                     break;
                 case SimEvent.Sim:
-                    if (dwData == 0) simInReadyState?.SetResult(true);
+                    if (dwData == 0) simInReadyState?.TrySetResult(true);
                     HandlePause(dwData != 0);
                     break;
                 case SimEvent.SimStart:
-                    simInReadyState?.SetResult(true);
+                    simInReadyState?.TrySetResult(true);
                     HandlePause(false);
                     break;
                 case SimEvent.Paused:
@@ -577,7 +577,7 @@ public sealed class MsFsClientBase : SimClientBase, IDisposable
         AddDefinition(Definition.FlightData, "SPOILERS HANDLE POSITION", "percent over 100", SIMCONNECT_DATATYPE.FLOAT64);
         
 
-        _simconnect.RegisterDataDefineStruct<DataRequestStruct>(Definition.FlightData);
+        _simconnect?.RegisterDataDefineStruct<DataRequestStruct>(Definition.FlightData);
 
         RegisterFeatureOffsets(features);
     }
@@ -785,7 +785,9 @@ public sealed class MsFsClientBase : SimClientBase, IDisposable
         AddDefinition(Definition.Startup, "TITLE", null, SIMCONNECT_DATATYPE.STRING256);
         AddDefinition(Definition.Startup, "ATC MODEL", null, SIMCONNECT_DATATYPE.STRING256);
 
-        _simconnect!.RegisterDataDefineStruct<StartupRequestStruct>(Definition.Startup);
+        if (_simconnect == null) return null;
+
+        _simconnect.RegisterDataDefineStruct<StartupRequestStruct>(Definition.Startup);
 
         // Request the data
         _simconnect.RequestDataOnSimObjectType(Request.Startup, Definition.Startup, 0U,
