@@ -45,7 +45,12 @@ public class SIMCONNECT_RECV_SIMOBJECT_DATA : SIMCONNECT_RECV
 
 public class SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE : SIMCONNECT_RECV_SIMOBJECT_DATA;
 
-public class SIMCONNECT_RECV_AIRPORT_LIST : SIMCONNECT_RECV { public object[] rgData = []; }
+public class SIMCONNECT_RECV_AIRPORT_LIST : SIMCONNECT_RECV
+{
+    public uint dwEntryNumber;
+    public uint dwOutOf;
+    public object[] rgData = [];
+}
 
 public class SIMCONNECT_DATA_FACILITY_AIRPORT
 {
@@ -71,6 +76,7 @@ public sealed class SimConnect : IDisposable
     public const uint SIMCONNECT_OBJECT_ID_USER = 0;
 
     private const uint RecvIdQuit = 3;
+    private const int AirportsPerPacket = 100;
 
     private readonly ConcurrentQueue<Action> _messages = new();
     private readonly Dictionary<uint, List<(string Name, SIMCONNECT_DATATYPE Type)>> _definitions = new();
@@ -194,13 +200,18 @@ public sealed class SimConnect : IDisposable
         _messages.Enqueue(() => OnRecvFacilityDataEnd?.Invoke(this, new SIMCONNECT_RECV_FACILITY_DATA_END { RequestId = request }));
     }
 
+    // a long list comes in packets of at most AirportsPerPacket, each saying which of how many it is
     public void RequestFacilitiesList_EX1(SIMCONNECT_FACILITY_LIST_TYPE type, Enum RequestID)
     {
-        var airports = SimConnectHost.Airports.Select(object (a) => new SIMCONNECT_DATA_FACILITY_AIRPORT
+        var packets = SimConnectHost.Airports.Select(object (a) => new SIMCONNECT_DATA_FACILITY_AIRPORT
         {
             Ident = a.Icao, Latitude = a.Latitude, Longitude = a.Longitude, Altitude = a.Altitude
-        }).ToArray();
-        _messages.Enqueue(() => OnRecvAirportList?.Invoke(this, new SIMCONNECT_RECV_AIRPORT_LIST { rgData = airports }));
+        }).Chunk(AirportsPerPacket).DefaultIfEmpty([]).ToArray();
+        for (var i = 0; i < packets.Length; i++)
+        {
+            var packet = new SIMCONNECT_RECV_AIRPORT_LIST { dwEntryNumber = (uint)i, dwOutOf = (uint)packets.Length, rgData = packets[i] };
+            _messages.Enqueue(() => OnRecvAirportList?.Invoke(this, packet));
+        }
     }
 
     // nothing here subscribes to facility lists, so there is nothing to end

@@ -53,6 +53,8 @@ public class SimConnectAirportTests : IDisposable
     [Fact]
     public void FindClosestAirport_GivesTheAirportWhoseBoundsHoldThePosition()
     {
+        // far airports ahead of JFK, so that the list comes in two packets and JFK in the second
+        SimConnectHost.Airports.InsertRange(0, Enumerable.Range(1, 100).Select(i => new FacilityAirport($"S{i:000}", "", -40, i, 0, [], [])));
         var onRunway = new LatLonPoint(40.64, -73.78).OffsetByMetres(40, 1000);
 
         var airport = Sim.Pump(_client, _client.FindClosestAirport(onRunway))!;

@@ -141,6 +141,10 @@ public class SimConnectClientTests : IDisposable
         Assert.True(NextTelemetry().Paused);
         SimConnectHost.FireEvent("Sim", 1);
         Assert.False(NextTelemetry().Paused);
+        SimConnectHost.FireEvent("Pause", 1);
+        Assert.True(NextTelemetry().Paused);
+        SimConnectHost.FireEvent("Pause", 0);
+        Assert.False(NextTelemetry().Paused);
 
         SimConnectHost.Set("PLANE LATITUDE", 0);
         SimConnectHost.Set("PLANE LONGITUDE", 0.2);
@@ -198,13 +202,13 @@ public class SimConnectClientTests : IDisposable
     }
 
     [Fact]
-    public void SendEventToSim_SendsOnlyNone()
+    public void SendEventToSim_SendsTheRequestedEvent()
     {
         Connect();
 
         _client.SendEventToSim(SimEvent.None);
         _client.SendEventToSim(SimEvent.Pause);
 
-        Assert.Equal([(uint)SimEvent.None], SimConnectHost.TransmittedEvents);
+        Assert.Equal([(uint)SimEvent.Pause], SimConnectHost.TransmittedEvents);
     }
 }

@@ -52,6 +52,7 @@ public class SimConnectClient : SimClientBase, IDisposable
     private AcarsStartRequest _startRequest;
     private TaskCompletionSource<bool> simInReadyState;
     private TaskCompletionSource<List<Airport>> _closestAirportTask;
+    private List<Airport> _airportList = new();
     private TaskCompletionSource<AcarsStartRequest?> _startRequestFuture;
     private AcarsDataRequest _latestData = new();
     private bool _lVarFirstRead = true;
@@ -267,6 +268,8 @@ public class SimConnectClient : SimClientBase, IDisposable
         {
             _simconnect = null;
             _simConnectSemaphore.Release();
+            foreach (var future in _pendingFutures.Values) future.TrySetResult(null!);
+            _closestAirportTask?.TrySetResult(new List<Airport>());
         }
 
         ConnectionStateEvent?.Invoke(new ConnectionStateEventArgs
@@ -477,7 +480,7 @@ public class SimConnectClient : SimClientBase, IDisposable
                 HandlePause(false);
                 break;
             case SimEvent.Pause:
-                HandlePause(dwData == 0);
+                HandlePause(dwData == 1);
                 break;
             case SimEvent.None:
             default:
@@ -615,7 +618,8 @@ public class SimConnectClient : SimClientBase, IDisposable
 
     private void On_SimconnectOnRecvAirportList(Microsoft.FlightSimulator.SimConnect.SimConnect sender, SIMCONNECT_RECV_AIRPORT_LIST data)
     {
-        var retVal = new List<Airport>();
+        if (data.dwEntryNumber == 0) _airportList = new List<Airport>();
+        var retVal = _airportList;
         foreach (var rawFacility in data.rgData)
         {
             var facility = rawFacility as SIMCONNECT_DATA_FACILITY_AIRPORT;
@@ -630,7 +634,7 @@ public class SimConnectClient : SimClientBase, IDisposable
             retVal.Add(apt);
         }
 
-        _closestAirportTask.TrySetResult(retVal);
+        if (data.dwEntryNumber + 1 == data.dwOutOf) _closestAirportTask.TrySetResult(retVal);
     }
 
     private void On_SimconnectOnRecvFacilityData(Microsoft.FlightSimulator.SimConnect.SimConnect sender, SIMCONNECT_RECV_FACILITY_DATA data)
@@ -889,8 +893,8 @@ public class SimConnectClient : SimClientBase, IDisposable
     {
         if (_simconnect == null) return;
 
-        if (ev == SimEvent.None)
-            _simconnect.TransmitClientEvent(Microsoft.FlightSimulator.SimConnect.SimConnect.SIMCONNECT_OBJECT_ID_USER, SimEvent.None, 0,
+        if (ev != SimEvent.None)
+            _simconnect.TransmitClientEvent(Microsoft.FlightSimulator.SimConnect.SimConnect.SIMCONNECT_OBJECT_ID_USER, ev, 0,
                 Groups.IdPriorityStandard, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
     }
 
@@ -915,6 +919,8 @@ public class SimConnectClient : SimClientBase, IDisposable
 
         AddDefinition(SimClientDefinition.Startup, "TITLE", null, SIMCONNECT_DATATYPE.STRING256);
         AddDefinition(SimClientDefinition.Startup, "ATC MODEL", null, SIMCONNECT_DATATYPE.STRING256);
+
+        if (_simconnect == null) return null;
 
         _simconnect.RegisterDataDefineStruct<StartupRequestStruct>(SimClientDefinition.Startup);
         _simconnect.RequestDataOnSimObjectType(SimClientRequest.Startup, SimClientDefinition.Startup, 0,
@@ -1024,7 +1030,7 @@ public class SimConnectClient : SimClientBase, IDisposable
         AddDefinition(SimClientDefinition.FlightData, "SPOILERS ARMED", "bool", SIMCONNECT_DATATYPE.INT32);
         AddDefinition(SimClientDefinition.FlightData, "SPOILERS HANDLE POSITION", "percent over 100", SIMCONNECT_DATATYPE.FLOAT64);
 
-        _simconnect.RegisterDataDefineStruct<DataRequestStruct>(SimClientDefinition.FlightData);
+        _simconnect?.RegisterDataDefineStruct<DataRequestStruct>(SimClientDefinition.FlightData);
 
         RegisterFeatureOffsets(features);
     }
