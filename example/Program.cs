@@ -81,7 +81,7 @@ Print("MsFsClientBase", legacy.GetLastTelemetry().Result!);
 legacy.Stop();
 
 // The simulator: FSX with FSUIPC, a 737 parked at JFK, written as FSUIPC writes offsets
-FsuipcHost.Start();
+FsuipcHost.Start(FlightSim.FSX);
 var fsuipc = new FsuipcClientBase(SimType.FSX) { AircraftConfig = new AircraftConfiguration([]) };
 await fsuipc.Connect();
 _ = new Offset<string>("Sim", 0x3D00, 256) { Value = "Boeing 737-800" };

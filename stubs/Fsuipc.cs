@@ -8,7 +8,7 @@ using System.Text;
 
 namespace FSUIPC;
 
-public enum FlightSim { FSX, FS2K4 }
+public enum FlightSim { FSX, P3D64, MSFS }
 
 public enum FsControl { PAUSE_ON }
 
@@ -21,6 +21,7 @@ public static class FSUIPCConnection
     internal static readonly byte[] Memory = new byte[0x10000];
     private static readonly Dictionary<string, List<Offset>> Groups = new();
     internal static bool Running;
+    internal static FlightSim Sim;
 
     public static bool GroupsIsolatedToThread { get; set; }
     public static bool IsOpen { get; internal set; }
@@ -31,7 +32,12 @@ public static class FSUIPCConnection
         IsOpen = true;
     }
 
-    public static void Open(FlightSim flightSim) => Open();
+    // FSUIPC connects only when the sim asked for is the one running
+    public static void Open(FlightSim flightSim)
+    {
+        if (Running && flightSim != Sim) throw new FSUIPCException($"FSUIPC is not running on {flightSim}");
+        Open();
+    }
 
     public static void Close() => IsOpen = false;
 

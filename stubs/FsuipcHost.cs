@@ -4,10 +4,11 @@ namespace FSUIPC;
 
 public static class FsuipcHost
 {
-    // a started FSUIPC holds a fresh, empty offset memory
-    public static void Start()
+    // a started FSUIPC, on the given sim, holds a fresh, empty offset memory
+    public static void Start(FlightSim sim)
     {
         Array.Clear(FSUIPCConnection.Memory);
+        FSUIPCConnection.Sim = sim;
         FSUIPCConnection.Running = true;
     }
 

@@ -11,7 +11,7 @@ namespace Acars.SimClient.Tests;
 
 public class FsuipcClientBaseTests : IDisposable
 {
-    public FsuipcClientBaseTests() => FsuipcHost.Start();
+    public FsuipcClientBaseTests() => FsuipcHost.Start(FlightSim.FSX);
 
     public void Dispose() => FSUIPCConnection.Close();
 
@@ -63,8 +63,9 @@ public class FsuipcClientBaseTests : IDisposable
             new Offset<byte[]>("Host", 0x354, 2) { Value = [0x00, 0x77] });
     }
 
-    private static FsuipcClientBase Connected(SimType simType)
+    private static FsuipcClientBase Connected(SimType simType, FlightSim runningSim = FlightSim.FSX)
     {
+        FsuipcHost.Start(runningSim);
         var client = new FsuipcClientBase(simType);
         Assert.True(client.Connect().Result);
         LoadFlight();
@@ -72,11 +73,12 @@ public class FsuipcClientBaseTests : IDisposable
     }
 
     [Theory]
-    [InlineData(SimType.FSX)]
-    [InlineData(SimType.Prepar3D)]
-    [InlineData(SimType.MSFS)]
-    public void Connect_OpensFsuipcAndStopClosesIt(SimType simType)
+    [InlineData(SimType.FSX, FlightSim.FSX)]
+    [InlineData(SimType.Prepar3D, FlightSim.P3D64)]
+    [InlineData(SimType.MSFS, FlightSim.MSFS)]
+    public void Connect_OpensFsuipcOnItsSimAndStopClosesIt(SimType simType, FlightSim runningSim)
     {
+        FsuipcHost.Start(runningSim);
         var client = new FsuipcClientBase(simType);
         var states = new List<ConnectionStateEventArgs>();
         client.ConnectionStateEvent += states.Add;
@@ -98,11 +100,11 @@ public class FsuipcClientBaseTests : IDisposable
     }
 
     [Theory]
-    [InlineData(SimType.FSX, 4, 10)]
-    [InlineData(SimType.Prepar3D, 12, 10)]
-    public void CreateStartRequest_ReadsTheStartOffsets(SimType simType, int month, int day)
+    [InlineData(SimType.FSX, FlightSim.FSX, 4, 10)]
+    [InlineData(SimType.Prepar3D, FlightSim.P3D64, 12, 10)]
+    public void CreateStartRequest_ReadsTheStartOffsets(SimType simType, FlightSim runningSim, int month, int day)
     {
-        var client = Connected(simType);
+        var client = Connected(simType, runningSim);
         var start = client.CreateStartRequest().Result!;
 
         Assert.Equal(("Boeing 737-800", @"SimObjects\Airplanes\B738\aircraft.cfg", "B738"), (start.Title, start.ConfigFile, start.AircraftIcao));
@@ -143,6 +145,12 @@ public class FsuipcClientBaseTests : IDisposable
         Assert.Equal(7700u, data.TransponderCode);
         Assert.Equal(new DateTimeOffset(2026, simType == SimType.FSX ? 4 : 12, 10, 12, 30, 15, TimeSpan.Zero), data.DateTime);
 
+        Poke(new Offset<ushort>("Host", 0x366) { Value = 0 }, new Offset<uint>("Host", 0x31E4) { Value = (uint)(300.5 * 65536) },
+            new Offset<int>("Host", 0x2C8) { Value = -384 }, new Offset<int>("Host", 0x30C) { Value = -384 });
+        data = client.GetLastTelemetry().Result!;
+        Assert.Equal((Length.FromMeters(300.5), Speed.FromMetersPerSecond(-1.5), Speed.FromMetersPerSecond(-1.5)),
+            (data.GroundAltitude, data.VerticalSpeed, data.VerticalSpeedTouchdown));
+
         Poke(new Offset<byte>("Host", 0x3364) { Value = 1 });
         Assert.Null(client.GetLastTelemetry().Result);
         Poke(new Offset<byte>("Host", 0x3364) { Value = 0 }, new Offset<FsLatitude>("Host", 0x560, 8) { Value = new FsLatitude(0) },
@@ -161,20 +169,23 @@ public class FsuipcClientBaseTests : IDisposable
                 [
                     new FeatureSpec { Feature = AircraftFeature.NavigationLights, Address = "0x0D0C", Rule = v => ((int)v & (int)LightState.Nav) != 0 },
                     new FeatureSpec { Feature = AircraftFeature.BeaconLights, Address = "0x0D0C", Rule = v => ((int)v & (int)LightState.Beacon) != 0 },
-                    new FeatureSpec { Feature = AircraftFeature.CabinLights, Address = "0x66C0", Type = FeatureType.Float, Rule = v => (double)v > 0.5 }
+                    new FeatureSpec { Feature = AircraftFeature.CabinLights, Address = "0x66C0", Type = FeatureType.Float, Rule = v => (double)v > 0.5 },
+                    new FeatureSpec { Feature = AircraftFeature.LogoLights, Address = "0x66C8", Type = FeatureType.IntArray, Length = 8, Rule = v => ((int[])v)[1] == 1 }
                 ]
             }
         ]);
         var client = Connected(SimType.FSX);
         client.AircraftConfig = config;
         client.RegisterDataStreams(client.CreateStartRequest().Result!);
-        Poke(new Offset<short>("Host", 0x0D0C) { Value = (short)LightState.Nav }, new Offset<double>("Host", 0x66C0) { Value = 0.8 });
+        Poke(new Offset<short>("Host", 0x0D0C) { Value = (short)LightState.Nav }, new Offset<double>("Host", 0x66C0) { Value = 0.8 },
+            new Offset<int[]>("Host", 0x66C8, 8) { Value = [0, 1] });
 
         client.CreateDataRequest().Wait();
         config.RunAllEvaluations();
         Assert.Equal((true, true), config.IsEnabledAndValue(AircraftFeature.NavigationLights));
         Assert.Equal((true, false), config.IsEnabledAndValue(AircraftFeature.BeaconLights));
         Assert.Equal((true, true), config.IsEnabledAndValue(AircraftFeature.CabinLights));
+        Assert.Equal((true, true), config.IsEnabledAndValue(AircraftFeature.LogoLights));
 
         Poke(new Offset<short>("Host", 0x0D0C) { Value = (short)LightState.Beacon });
         client.CreateDataRequest().Wait();

@@ -12,6 +12,9 @@ public class FeatureSpec
     public AircraftFeature Feature { get; init; }
     public string Address { get; init; } = "";
     public FeatureType Type { get; init; }
+
+    /// <summary>The length in bytes of an array address (IntArray, FloatArray).</summary>
+    public int Length { get; init; }
     public Func<object, bool> Rule { get; init; } = value => Convert.ToDouble(value) != 0;
 
     public static long GetAddressAsInt(string address) => Convert.ToInt64(address, 16);

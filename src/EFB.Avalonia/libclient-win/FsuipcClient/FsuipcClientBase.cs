@@ -171,10 +171,10 @@ public class FsuipcClientBase : SimClientBase, IDisposable
             switch (_simType)
             {
                 case SimType.Prepar3D:
-                    FSUIPCConnection.Open(FlightSim.FSX);
+                    FSUIPCConnection.Open(FlightSim.P3D64);
                     break;
                 case SimType.FSX:
-                    FSUIPCConnection.Open(FlightSim.FS2K4);
+                    FSUIPCConnection.Open(FlightSim.FSX);
                     break;
                 case SimType.MSFS:
                     FSUIPCConnection.Open();
@@ -327,8 +327,8 @@ public class FsuipcClientBase : SimClientBase, IDisposable
             Offset offset = typ switch
             {
                 FeatureType.Float => new Offset<double>("Data", address),
-                FeatureType.IntArray => new Offset<int[]>("Data", address),
-                FeatureType.FloatArray => new Offset<float[]>("Data", address),
+                FeatureType.IntArray => new Offset<int[]>("Data", address, features1[0].Length),
+                FeatureType.FloatArray => new Offset<float[]>("Data", address, features1[0].Length),
                 _ => new Offset<int>("Data", address)
             };
             FeatureAddresses.Add(strAddress, offset);
@@ -430,22 +430,22 @@ public class FsuipcClientBase : SimClientBase, IDisposable
 
                 Bank = Math.Round(ValueToDegrees(_adBank.Value), 2),
 
-                GroundAltitude = UnitsNet.Length.FromMeters(_adGroundAlt.Value),
+                GroundAltitude = UnitsNet.Length.FromMeters(_adGroundAlt.Value / 65536d),
 
                 PlaneAltitude = UnitsNet.Length.FromMeters(_adPlaneAlt.Value),
 
-                SimGroundSpeed = UnitsNet.Speed.FromMetersPerSecond(_adGroundSpeed.Value / 65536),
-                GroundSpeed = UnitsNet.Speed.FromMetersPerSecond(_adGroundSpeed.Value / 65536),
+                SimGroundSpeed = UnitsNet.Speed.FromMetersPerSecond(_adGroundSpeed.Value / 65536d),
+                GroundSpeed = UnitsNet.Speed.FromMetersPerSecond(_adGroundSpeed.Value / 65536d),
 
-                IndicatedAirspeed = UnitsNet.Speed.FromKnots(_adIas.Value / 128),
+                IndicatedAirspeed = UnitsNet.Speed.FromKnots(_adIas.Value / 128d),
 
                 GForce = _adGForce.Value / 624.0d,
 
                 GForceTouchDown = _adGForceTouchdown.Value / 624.0d,
 
-                VerticalSpeed = UnitsNet.Speed.FromMetersPerSecond(_adVertSpeed.Value / 256),
+                VerticalSpeed = UnitsNet.Speed.FromMetersPerSecond(_adVertSpeed.Value / 256d),
 
-                VerticalSpeedTouchdown = UnitsNet.Speed.FromMetersPerSecond(_adVertSpeedTouchdown.Value / 256)
+                VerticalSpeedTouchdown = UnitsNet.Speed.FromMetersPerSecond(_adVertSpeedTouchdown.Value / 256d)
             };
 
 
