@@ -63,4 +63,16 @@ public class SimConnectAirportTests : IDisposable
         Assert.Equal(1000, airport.Distance.Meters, 0);
         Assert.Null(Sim.Pump(_client, _client.FindClosestAirport(new LatLonPoint(40.70, -73.83))));
     }
+
+    [Fact]
+    public void RunwayBounds_RunAlongTheTrueHeading()
+    {
+        // runway 10 at a variation of 13° west runs true east
+        var runway = new Runway { HeadingMagnetic = 103, MagVar = -13, Length = Length.FromMeters(3000), Width = Length.FromMeters(45) };
+        runway.SetLocation(40.64, -73.78);
+
+        runway.CreateBounds();
+
+        Assert.True(runway.Bounds!.Contains(runway.StartLocation.OffsetByMetres(90, 2900).ToPoint()));
+    }
 }

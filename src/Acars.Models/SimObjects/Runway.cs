@@ -4,7 +4,7 @@ using VMSL.Utilities.GeoUtils;
 
 namespace Acars.Models.SimObjects;
 
-/// <summary>One end of a runway, starting at StartLocation and running along HeadingMagnetic.</summary>
+/// <summary>One end of a runway, starting at StartLocation and running along HeadingMagnetic (true: HeadingMagnetic + MagVar, east positive).</summary>
 public class Runway
 {
     public RunwayId RunwayID { get; set; } = new();
@@ -22,13 +22,14 @@ public class Runway
 
     public void CreateBounds()
     {
-        var end = StartLocation.OffsetBy(HeadingMagnetic, Length);
+        var heading = HeadingMagnetic + MagVar;
+        var end = StartLocation.OffsetBy(heading, Length);
         var halfWidth = Width.Meters / 2;
         Bounds = Shapes.Polygon([
-            StartLocation.OffsetByMetres(HeadingMagnetic - 90, halfWidth),
-            end.OffsetByMetres(HeadingMagnetic - 90, halfWidth),
-            end.OffsetByMetres(HeadingMagnetic + 90, halfWidth),
-            StartLocation.OffsetByMetres(HeadingMagnetic + 90, halfWidth)
+            StartLocation.OffsetByMetres(heading - 90, halfWidth),
+            end.OffsetByMetres(heading - 90, halfWidth),
+            end.OffsetByMetres(heading + 90, halfWidth),
+            StartLocation.OffsetByMetres(heading + 90, halfWidth)
         ]);
     }
 }
