@@ -16,12 +16,12 @@ public class MsFs2020SceneryReader(SimType simType) : MsFsSceneryReader(simType)
     public LocalizedStrings LoadLocalizedStrings()
     {
         var packages = PackagesPath.ToString();
-        var excluded = ExcludedPaths.Select(p => Path.GetFullPath(p, packages)).ToList();
+        var excluded = ExcludedPaths.Select(p => Path.TrimEndingDirectorySeparator(Path.GetFullPath(p, packages)) + Path.DirectorySeparatorChar).ToList();
         var strings = new Dictionary<string, string>();
 
         foreach (var file in Directory.EnumerateFiles(packages, "en-US.locPak", SearchOption.AllDirectories))
         {
-            if (excluded.Any(p => file.StartsWith(p))) continue;
+            if (excluded.Any(p => file.StartsWith(p, StringComparison.OrdinalIgnoreCase))) continue;
 
             using var json = JsonDocument.Parse(File.ReadAllText(file));
             foreach (var text in json.RootElement.GetProperty("LocalisationPackage").GetProperty("Strings").EnumerateObject())
