@@ -79,6 +79,9 @@ public class MsFsClientBaseTests : IDisposable
         Assert.Equal(new DateTime(2026, 12, 10, 12, 0, 0, DateTimeKind.Utc), start.DateTime);
         Assert.Equal((false, true, false), (start.OnGround, start.GearRetractable, start.ParkBrake));
         Assert.Equal((EngineType.Jet, AircraftType.Other), (start.EngineType, start.AircraftType));
+
+        SimConnectHost.Set("TITLE", "Airbus A321neo");
+        Assert.Equal("Airbus A321neo", Sim.Pump(_client, _client.CreateStartRequest())!.Title);
     }
 
     private static void WriteLocPak(string package, string key, string text)

@@ -48,7 +48,7 @@ public sealed class MsFsClientBase : SimClientBase, IDisposable
     private TaskCompletionSource<bool>? simInReadyState;
     private bool _isPaused;
 
-    private readonly TaskCompletionSource<AcarsStartRequest?> _startRequestFuture = new();
+    private TaskCompletionSource<AcarsStartRequest?> _startRequestFuture = new();
 
     public MsFsClientBase(
         SimType simType,
@@ -767,6 +767,7 @@ public sealed class MsFsClientBase : SimClientBase, IDisposable
 
     public override async Task<AcarsStartRequest?> CreateStartRequest()
     {
+        _startRequestFuture = new TaskCompletionSource<AcarsStartRequest?>();
         await Connect();
 
         AddDefinition(Definition.Startup, "ZULU YEAR", "number", SIMCONNECT_DATATYPE.INT32);
