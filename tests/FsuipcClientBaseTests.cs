@@ -39,7 +39,7 @@ public class FsuipcClientBaseTests : IDisposable
             new Offset<byte>("Host", 0x609) { Value = 1 },
             new Offset<short>("Host", 0xAEC) { Value = 2 },
             new Offset<ushort>("Host", 0x240) { Value = 2026 },
-            new Offset<byte>("Host", 0x23E) { Value = 100 },
+            new Offset<ushort>("Host", 0x23E) { Value = 300 },
             new Offset<byte>("Host", 0x242) { Value = 12 },
             new Offset<byte>("Host", 0x23D) { Value = 10 },
             new Offset<byte>("Host", 0x23B) { Value = 12 },
@@ -100,7 +100,7 @@ public class FsuipcClientBaseTests : IDisposable
     }
 
     [Theory]
-    [InlineData(SimType.FSX, FlightSim.FSX, 4, 10)]
+    [InlineData(SimType.FSX, FlightSim.FSX, 10, 27)]
     [InlineData(SimType.Prepar3D, FlightSim.P3D64, 12, 10)]
     public void CreateStartRequest_ReadsTheStartOffsets(SimType simType, FlightSim runningSim, int month, int day)
     {
@@ -143,7 +143,8 @@ public class FsuipcClientBaseTests : IDisposable
         Assert.Equal([100f, 50f], data.EngineN2Percent);
         Assert.Equal([MassFlow.FromPoundsPerHour(5000), MassFlow.FromPoundsPerHour(5100)], data.EngineFuelFlow);
         Assert.Equal(7700u, data.TransponderCode);
-        Assert.Equal(new DateTimeOffset(2026, simType == SimType.FSX ? 4 : 12, 10, 12, 30, 15, TimeSpan.Zero), data.DateTime);
+        Assert.Equal(simType == SimType.FSX ? new DateTimeOffset(2026, 10, 27, 12, 30, 15, TimeSpan.Zero)
+            : new DateTimeOffset(2026, 12, 10, 12, 30, 15, TimeSpan.Zero), data.DateTime);
 
         Poke(new Offset<ushort>("Host", 0x366) { Value = 0 }, new Offset<uint>("Host", 0x31E4) { Value = (uint)(300.5 * 65536) },
             new Offset<int>("Host", 0x2C8) { Value = -384 }, new Offset<int>("Host", 0x30C) { Value = -384 });

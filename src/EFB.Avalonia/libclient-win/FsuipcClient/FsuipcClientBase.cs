@@ -26,7 +26,7 @@ public class FsuipcClientBase : SimClientBase, IDisposable
 
     private readonly Offset<byte> _asDay = new("Start", 0x23D);
 
-    private readonly Offset<byte> _asDaysFromYear = new("Start", 0x23E);
+    private readonly Offset<ushort> _asDaysFromYear = new("Start", 0x23E);
 
     private readonly Offset<short>
         _asEngineCount = new("Start", 0xAEC);
@@ -70,7 +70,7 @@ public class FsuipcClientBase : SimClientBase, IDisposable
     private Offset<int> _adAircraftZfw;
     private Offset<int> _adBank;
     private Offset<byte> _adDay;
-    private Offset<byte> _adDaysFromYear;
+    private Offset<ushort> _adDaysFromYear;
 
     private Offset<double> _adEng1FuelFlow;
     private Offset<short> _adEng1N2;
@@ -258,7 +258,7 @@ public class FsuipcClientBase : SimClientBase, IDisposable
         _adMinute = new Offset<byte>("Data", 0x23C);
         _adSecond = new Offset<byte>("Data", 0x23A);
         _adDay = new Offset<byte>("Data", 0x23D);
-        _adDaysFromYear = new Offset<byte>("Data", 0x23E);
+        _adDaysFromYear = new Offset<ushort>("Data", 0x23E);
         _adMonth = new Offset<byte>("Data", 0x242);
         _adYear = new Offset<ushort>("Data", 0x240);
         _adOnGround = new Offset<ushort>("Data", 0x366);
