@@ -11,8 +11,6 @@ namespace Acars.SimClient.Tests;
 
 public class FsuipcClientBaseTests : IDisposable
 {
-    public FsuipcClientBaseTests() => FsuipcHost.Start(FlightSim.FSX);
-
     public void Dispose() => FSUIPCConnection.Close();
 
     // the sim's state, written as FSUIPC writes offsets: values set before Process
