@@ -70,11 +70,10 @@ public class SimConnectClient : SimClientBase, IDisposable
             _msfsReader = new MsFs2024SceneryReader(simType);
         }
         _joinableTaskContext = new JoinableTaskContext();
-        var can = _joinableTaskContext.CreateCollection();
-        _joinableTaskContext.CreateFactory(can);
+        _joinableTaskContext.CreateFactory(_joinableTaskContext.CreateCollection());
 
-        _currentDefinitionId = (uint)Enum.GetValues(typeof(SimClientDefinition)).Cast<uint>().Max() + 1;
-        _currentRequestId = (uint)Enum.GetValues(typeof(SimClientRequest)).Cast<uint>().Max() + 1;
+        _currentDefinitionId = Enum.GetValues(typeof(SimClientDefinition)).Cast<uint>().Max() + 1;
+        _currentRequestId = Enum.GetValues(typeof(SimClientRequest)).Cast<uint>().Max() + 1;
     }
 
     public void Dispose()
@@ -417,9 +416,7 @@ public class SimConnectClient : SimClientBase, IDisposable
 
     private void SimConnect_OnRecvSimobjectData(Microsoft.FlightSimulator.SimConnect.SimConnect sender, SIMCONNECT_RECV_SIMOBJECT_DATA data)
     {
-        var request = data.dwRequestID;
-
-        switch (request)
+        switch (data.dwRequestID)
         {
             case (uint)SimClientRequest.FlightDataStartup:
             case (uint)SimClientRequest.FlightDataCallback:
@@ -434,9 +431,7 @@ public class SimConnectClient : SimClientBase, IDisposable
     private void SimConnect_OnRecvSimobjectDataBytype(Microsoft.FlightSimulator.SimConnect.SimConnect sender,
         SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE data)
     {
-        var request = data.dwRequestID;
-
-        switch (request)
+        switch (data.dwRequestID)
         {
             case (uint)SimClientRequest.Startup:
                 MapSimConnectStartRequest((StartupRequestStruct)data.dwData[0]);
@@ -454,9 +449,8 @@ public class SimConnectClient : SimClientBase, IDisposable
 
     private void OnSimconnectOnRecvEvent(Microsoft.FlightSimulator.SimConnect.SimConnect sender, SIMCONNECT_RECV_EVENT data)
     {
-        var rawEventId = data.uEventID;
         var dwData = data.dwData;
-        var eventId = (SimEvent)rawEventId;
+        var eventId = (SimEvent)data.uEventID;
         Log.Verbose($"Detected SystemEvent, ID={eventId.ToStringFast()}, dwData={dwData}");
 
         switch (eventId)
@@ -619,7 +613,6 @@ public class SimConnectClient : SimClientBase, IDisposable
     private void On_SimconnectOnRecvAirportList(Microsoft.FlightSimulator.SimConnect.SimConnect sender, SIMCONNECT_RECV_AIRPORT_LIST data)
     {
         if (data.dwEntryNumber == 0) _airportList = new List<Airport>();
-        var retVal = _airportList;
         foreach (var rawFacility in data.rgData)
         {
             var facility = rawFacility as SIMCONNECT_DATA_FACILITY_AIRPORT;
@@ -631,10 +624,10 @@ public class SimConnectClient : SimClientBase, IDisposable
                 Altitude = double.IsNormal(facility.Altitude) ? Length.FromMeters(facility.Altitude) : Length.Zero
             };
             apt.SetLocation(facility.Latitude, facility.Longitude);
-            retVal.Add(apt);
+            _airportList.Add(apt);
         }
 
-        if (data.dwEntryNumber + 1 == data.dwOutOf) _closestAirportTask.TrySetResult(retVal);
+        if (data.dwEntryNumber + 1 == data.dwOutOf) _closestAirportTask.TrySetResult(_airportList);
     }
 
     private void On_SimconnectOnRecvFacilityData(Microsoft.FlightSimulator.SimConnect.SimConnect sender, SIMCONNECT_RECV_FACILITY_DATA data)
@@ -675,7 +668,7 @@ public class SimConnectClient : SimClientBase, IDisposable
 
             var primaryLoc = startLoc.OffsetByMetres(othersideHeading, length.Meters / 2);
 
-            var magThresOff =
+            var secondaryLoc =
                 startLoc.OffsetByMetres(respData.Heading,
                     length.Meters / 2); // Temp value to enable generation of the runway. 
 
@@ -709,8 +702,8 @@ public class SimConnectClient : SimClientBase, IDisposable
                 Length = length,
                 Width = width
             };
-            runwaySecondary.SetLocation(magThresOff.Latitude, magThresOff.Longitude);
-            runwaySecondary.ThresholdLocation = magThresOff;
+            runwaySecondary.SetLocation(secondaryLoc.Latitude, secondaryLoc.Longitude);
+            runwaySecondary.ThresholdLocation = secondaryLoc;
             runwaySecondary.ThresholdOffset = Length.Zero;
             runwaySecondary.CreateBounds();
 
@@ -791,9 +784,9 @@ public class SimConnectClient : SimClientBase, IDisposable
         }
     }
 
-    private static RunwayDesignator MapRunwayDesignator(int rPrimaryDesignator)
+    private static RunwayDesignator MapRunwayDesignator(int designator)
     {
-        return rPrimaryDesignator switch
+        return designator switch
         {
             1 => RunwayDesignator.Left,
             2 => RunwayDesignator.Right,
@@ -1089,7 +1082,7 @@ public class SimConnectClient : SimClientBase, IDisposable
                  select simVar)
         {
             simVar.Value = (double)data.dwData[0];
-            _aircraftConfig?.SetValueForAddress(simVar.Address, (object)(double)data.dwData[0]);
+            _aircraftConfig?.SetValueForAddress(simVar.Address, (double)data.dwData[0]);
         }
     }
 
@@ -1171,8 +1164,8 @@ public class SimConnectClient : SimClientBase, IDisposable
 
         _latestData.EngineType = MapEngineType(data.EngineType);
         _latestData.EngineCount = Convert.ToInt16(data.EngineCount);
-        _latestData.EngineN2Percent = new float[(int)_latestData.EngineCount];
-        _latestData.EngineFuelFlow = new MassFlow[(int)_latestData.EngineCount];
+        _latestData.EngineN2Percent = new float[_latestData.EngineCount];
+        _latestData.EngineFuelFlow = new MassFlow[_latestData.EngineCount];
 
         _latestData.TransponderCode = (uint)data.TransponderCode;
 
