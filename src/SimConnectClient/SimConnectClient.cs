@@ -46,7 +46,7 @@ public class SimConnectClient : SimClientBase, IDisposable
     private readonly SimType _simType;
     private bool _isPaused;
     private bool _showedDisconnectedLog;
-    private Microsoft.FlightSimulator.SimConnect.SimConnect _simconnect;
+    private SimConnect _simconnect;
     private ObservableCollection<SimVarRequest> _simvarRequests = new();
 
     private AcarsStartRequest _startRequest;
@@ -109,7 +109,7 @@ public class SimConnectClient : SimClientBase, IDisposable
 
         try
         {
-            _simconnect = new Microsoft.FlightSimulator.SimConnect.SimConnect("vmsacars", m_hWnd, WM_USER_SIMCONNECT, null, 0);
+            _simconnect = new SimConnect("vmsacars", m_hWnd, WM_USER_SIMCONNECT, null, 0);
             _simconnect.OnRecvOpen += SimConnect_OnRecvOpen;
             _simconnect.OnRecvQuit += SimConnect_OnRecvQuit;
             _simconnect.OnRecvException += SimConnect_OnRecvException;
@@ -349,7 +349,7 @@ public class SimConnectClient : SimClientBase, IDisposable
 
     #region On Recv Callbacks
 
-    private void SimConnect_OnRecvOpen(Microsoft.FlightSimulator.SimConnect.SimConnect sender, SIMCONNECT_RECV_OPEN data)
+    private void SimConnect_OnRecvOpen(SimConnect sender, SIMCONNECT_RECV_OPEN data)
     {
         Log.Verbose("SimConnect_OnRecvOpen, app={name}", data.szApplicationName);
 
@@ -391,7 +391,7 @@ public class SimConnectClient : SimClientBase, IDisposable
         simInReadyState?.TrySetResult(true);
     }
 
-    private void SimConnect_OnRecvQuit(Microsoft.FlightSimulator.SimConnect.SimConnect sender, SIMCONNECT_RECV data)
+    private void SimConnect_OnRecvQuit(SimConnect sender, SIMCONNECT_RECV data)
     {
         Log.Error("SimConnect_OnRecvQuit, dwid={dwid}", data.dwID);
         Stop();
@@ -402,7 +402,7 @@ public class SimConnectClient : SimClientBase, IDisposable
         });
     }
 
-    private void SimConnect_OnRecvException(Microsoft.FlightSimulator.SimConnect.SimConnect sender, SIMCONNECT_RECV_EXCEPTION data)
+    private void SimConnect_OnRecvException(SimConnect sender, SIMCONNECT_RECV_EXCEPTION data)
     {
         var e = (SIMCONNECT_EXCEPTION)data.dwException;
         Log.Error("SimConnect_OnRecvException: {error}", e);
@@ -414,7 +414,7 @@ public class SimConnectClient : SimClientBase, IDisposable
         });
     }
 
-    private void SimConnect_OnRecvSimobjectData(Microsoft.FlightSimulator.SimConnect.SimConnect sender, SIMCONNECT_RECV_SIMOBJECT_DATA data)
+    private void SimConnect_OnRecvSimobjectData(SimConnect sender, SIMCONNECT_RECV_SIMOBJECT_DATA data)
     {
         switch (data.dwRequestID)
         {
@@ -428,7 +428,7 @@ public class SimConnectClient : SimClientBase, IDisposable
         }
     }
 
-    private void SimConnect_OnRecvSimobjectDataBytype(Microsoft.FlightSimulator.SimConnect.SimConnect sender,
+    private void SimConnect_OnRecvSimobjectDataBytype(SimConnect sender,
         SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE data)
     {
         switch (data.dwRequestID)
@@ -447,7 +447,7 @@ public class SimConnectClient : SimClientBase, IDisposable
         }
     }
 
-    private void OnSimconnectOnRecvEvent(Microsoft.FlightSimulator.SimConnect.SimConnect sender, SIMCONNECT_RECV_EVENT data)
+    private void OnSimconnectOnRecvEvent(SimConnect sender, SIMCONNECT_RECV_EVENT data)
     {
         var dwData = data.dwData;
         var eventId = (SimEvent)data.uEventID;
@@ -610,7 +610,7 @@ public class SimConnectClient : SimClientBase, IDisposable
         return null;
     }
 
-    private void On_SimconnectOnRecvAirportList(Microsoft.FlightSimulator.SimConnect.SimConnect sender, SIMCONNECT_RECV_AIRPORT_LIST data)
+    private void On_SimconnectOnRecvAirportList(SimConnect sender, SIMCONNECT_RECV_AIRPORT_LIST data)
     {
         if (data.dwEntryNumber == 0) _airportList = new List<Airport>();
         foreach (var rawFacility in data.rgData)
@@ -630,7 +630,7 @@ public class SimConnectClient : SimClientBase, IDisposable
         if (data.dwEntryNumber + 1 == data.dwOutOf) _closestAirportTask.TrySetResult(_airportList);
     }
 
-    private void On_SimconnectOnRecvFacilityData(Microsoft.FlightSimulator.SimConnect.SimConnect sender, SIMCONNECT_RECV_FACILITY_DATA data)
+    private void On_SimconnectOnRecvFacilityData(SimConnect sender, SIMCONNECT_RECV_FACILITY_DATA data)
     {
         var requestId = (SimClientRequest)data.UserRequestId;
 
@@ -751,7 +751,7 @@ public class SimConnectClient : SimClientBase, IDisposable
         }
     }
 
-    private void On_SimConnectOnRecvFacilityDataEnd(Microsoft.FlightSimulator.SimConnect.SimConnect simConnect,
+    private void On_SimConnectOnRecvFacilityDataEnd(SimConnect simConnect,
         SIMCONNECT_RECV_FACILITY_DATA_END data)
     {
         Airport? airport = null;
@@ -887,7 +887,7 @@ public class SimConnectClient : SimClientBase, IDisposable
         if (_simconnect == null) return;
 
         if (ev != SimEvent.None)
-            _simconnect.TransmitClientEvent(Microsoft.FlightSimulator.SimConnect.SimConnect.SIMCONNECT_OBJECT_ID_USER, ev, 0,
+            _simconnect.TransmitClientEvent(SimConnect.SIMCONNECT_OBJECT_ID_USER, ev, 0,
                 Groups.IdPriorityStandard, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
     }
 
@@ -1070,7 +1070,7 @@ public class SimConnectClient : SimClientBase, IDisposable
 
         _simconnect.AddToDataDefinition(simVar.Definition, simVar.Name, simVar.Units,
             SIMCONNECT_DATATYPE.FLOAT64, 0.0f,
-            Microsoft.FlightSimulator.SimConnect.SimConnect.SIMCONNECT_UNUSED);
+            SimConnect.SIMCONNECT_UNUSED);
         _simconnect.RegisterDataDefineStruct<double>(simVar.Definition);
     }
 
@@ -1094,7 +1094,7 @@ public class SimConnectClient : SimClientBase, IDisposable
         _simconnect.RequestDataOnSimObjectType(SimClientRequest.FlightDataStartup, SimClientDefinition.FlightData, 0, 
             SIMCONNECT_SIMOBJECT_TYPE.USER);
 
-        _simconnect.RequestDataOnSimObject(SimClientRequest.FlightDataCallback, SimClientDefinition.FlightData, Microsoft.FlightSimulator.SimConnect.SimConnect.SIMCONNECT_OBJECT_ID_USER,
+        _simconnect.RequestDataOnSimObject(SimClientRequest.FlightDataCallback, SimClientDefinition.FlightData, SimConnect.SIMCONNECT_OBJECT_ID_USER,
             SIMCONNECT_PERIOD.SIM_FRAME, SIMCONNECT_DATA_REQUEST_FLAG.CHANGED, 0, 0, 0);
 
         foreach (var simVar in _simvarRequests)
@@ -1102,7 +1102,7 @@ public class SimConnectClient : SimClientBase, IDisposable
             _simconnect.RequestDataOnSimObjectType(simVar.Request, simVar.Definition, 0,
                 SIMCONNECT_SIMOBJECT_TYPE.USER);
             _simconnect.RequestDataOnSimObject(simVar.Request, simVar.Definition,
-                Microsoft.FlightSimulator.SimConnect.SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_PERIOD.SIM_FRAME,
+                SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_PERIOD.SIM_FRAME,
                 SIMCONNECT_DATA_REQUEST_FLAG.CHANGED, 0, 0, 0);
         }
     }

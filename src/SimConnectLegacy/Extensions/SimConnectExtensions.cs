@@ -6,9 +6,9 @@ namespace Acars.SimClient.Windows.SimConnectLegacy.Extensions;
 
 public static class SimConnectExtensions
 {
-    public static void AddDefinition(this Microsoft.FlightSimulator.SimConnect.SimConnect simConnect, Definition def, string name, string unit,
+    public static void AddDefinition(this SimConnect simConnect, Definition def, string name, string unit,
         SIMCONNECT_DATATYPE stype)
     {
-        simConnect.AddToDataDefinition(def, name, unit, stype, 0f, Microsoft.FlightSimulator.SimConnect.SimConnect.SIMCONNECT_UNUSED);
+        simConnect.AddToDataDefinition(def, name, unit, stype, 0f, SimConnect.SIMCONNECT_UNUSED);
     }
 }
