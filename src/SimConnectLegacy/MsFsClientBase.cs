@@ -26,7 +26,7 @@ namespace Acars.SimClient.Windows.SimConnectLegacy;
 public sealed class MsFsClientBase : SimClientBase, IDisposable
 {
     private const int WM_USER_SIMCONNECT = 0x0402;
-    private const SIMCONNECT_SIMOBJECT_TYPE _simConnectUserType = 0;
+    private const SIMCONNECT_SIMOBJECT_TYPE _simConnectUserType = SIMCONNECT_SIMOBJECT_TYPE.USER;
 
     private static bool callbackAdded = false;
 
@@ -96,8 +96,7 @@ public sealed class MsFsClientBase : SimClientBase, IDisposable
     public override async Task<bool> SimModuleInstalled(Version requiredVersion)
     {
         var lVarModuleDirectory = _msfsReader.LVarModulePath;
-        var exists = Directory.Exists(lVarModuleDirectory);
-        if (!exists) throw new Exception("LVar Module Missing, please download it from FSUIPC.com");
+        if (!Directory.Exists(lVarModuleDirectory)) throw new Exception("LVar Module Missing, please download it from FSUIPC.com");
 
         AbsolutePath manifestFile = lVarModuleDirectory / "manifest.json";
         if (!File.Exists(manifestFile)) throw new Exception("FSUIPC WASM module not installed, please download it from FSUIPC.com");
@@ -433,13 +432,11 @@ public sealed class MsFsClientBase : SimClientBase, IDisposable
 
     private void SimConnect_OnRecvSimobjectData(SimConnect? sender, SIMCONNECT_RECV_SIMOBJECT_DATA data)
     {
-        var data1 = data.dwRequestID;
-        switch (data1)
+        switch (data.dwRequestID)
         {
             case (uint)Request.FlightDataStartup:
             case (uint)Request.FlightDataCallback:
-                var s = (DataRequestStruct)data.dwData[0];
-                lock (_dataUpdateLock) MapStaticDataRequest(s);
+                lock (_dataUpdateLock) MapStaticDataRequest((DataRequestStruct)data.dwData[0]);
                 break;
             default:
                 break;
@@ -448,17 +445,14 @@ public sealed class MsFsClientBase : SimClientBase, IDisposable
 
     private void SimConnect_OnRecvSimobjectDataBytype(SimConnect? sender, SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE data)
     {
-        var data1 = data.dwRequestID;
-        switch (data1)
+        switch (data.dwRequestID)
         {
             case (uint)Request.Startup:
-                var dataStruct = (StartupRequestStruct)data.dwData[0];
-                MapSimConnectStartRequest(dataStruct);
+                MapSimConnectStartRequest((StartupRequestStruct)data.dwData[0]);
                 break;
             case (uint)Request.FlightDataStartup:
             case (uint)Request.FlightDataCallback:
-                var s = (DataRequestStruct)data.dwData[0];
-                lock (_dataUpdateLock) MapStaticDataRequest(s);
+                lock (_dataUpdateLock) MapStaticDataRequest((DataRequestStruct)data.dwData[0]);
                 break;
             default:
                 break;
@@ -467,17 +461,16 @@ public sealed class MsFsClientBase : SimClientBase, IDisposable
 
     private void OnSimconnectOnRecvEvent(SimConnect? sender, SIMCONNECT_RECV_EVENT data)
     {
-        var uEventID = data.uEventID;
         var dwData = data.dwData;
-        var enumVal = (SimEvent)(int)uEventID;
+        var eventId = (SimEvent)data.uEventID;
 
-        Log.Debug($"Detected SystemEvent, ID={enumVal.ToStringFast()}, dwData={dwData}");
+        Log.Debug($"Detected SystemEvent, ID={eventId.ToStringFast()}, dwData={dwData}");
 
         _jtf.RunAsync(async () =>
         {
             await _jtf.SwitchToMainThreadAsync();
 
-            switch (enumVal)
+            switch (eventId)
             {
                 case SimEvent.Pause:
                     HandlePause(dwData == 1);
@@ -500,7 +493,7 @@ public sealed class MsFsClientBase : SimClientBase, IDisposable
                     HandlePause(dwData == 0);
                     break;
                 default:
-                    Log.Information($"Uncaptured SystemEvent, ID={enumVal.ToStringFast()}, dwData={dwData}");
+                    Log.Information($"Uncaptured SystemEvent, ID={eventId.ToStringFast()}, dwData={dwData}");
                     break;
             }
         });
@@ -581,12 +574,11 @@ public sealed class MsFsClientBase : SimClientBase, IDisposable
 
         RegisterFeatureOffsets(features);
     }
-#pragma warning disable
+
     private void RegisterFeatureOffsets(AcarsStartRequest features)
     {
         _aircraftConfig?.Configure(AircraftConfigSimType.MsfsSimConnect, features.Title, features.AircraftIcao, features.ConfigFile);
     }
-#pragma warning restore
 
     private void RegisterAndStartCollection()
     {
