@@ -318,17 +318,15 @@ public class FsuipcClientBase : SimClientBase, IDisposable
         FeatureAddresses = new Dictionary<string, Offset>();
 
         _aircraftConfig.Configure(AircraftConfigSimType.Fsuipc, features.Title, features.AircraftIcao, features.ConfigFile);
-        foreach (var (strAddress, features1) in _aircraftConfig.GetAllAddresses())
+        foreach (var (strAddress, specs) in _aircraftConfig.GetAllAddresses())
         {
-            var typ = features1[0].Type;
-
             var address = (int)FeatureSpec.GetAddressAsInt(strAddress);
 
-            Offset offset = typ switch
+            Offset offset = specs[0].Type switch
             {
                 FeatureType.Float => new Offset<double>("Data", address),
-                FeatureType.IntArray => new Offset<int[]>("Data", address, features1[0].Length),
-                FeatureType.FloatArray => new Offset<float[]>("Data", address, features1[0].Length),
+                FeatureType.IntArray => new Offset<int[]>("Data", address, specs[0].Length),
+                FeatureType.FloatArray => new Offset<float[]>("Data", address, specs[0].Length),
                 _ => new Offset<int>("Data", address)
             };
             FeatureAddresses.Add(strAddress, offset);
